@@ -11,25 +11,14 @@ using Xunit;
 namespace SMSGateway.Tests
 {
     // Each test drives SMSService as a host does, against the modem stand-in on a path of its own.
-    public class ModemTests : IDisposable
+    public class ModemTests
     {
-        private readonly List<string> _paths = new List<string>();
         private readonly List<ShortMessage> _received = new List<ShortMessage>();
         private readonly List<string> _sent = new List<string>();
 
-        public void Dispose()
+        private static string newPath()
         {
-            foreach (string path in _paths)
-            {
-                File.Delete(path);
-            }
-        }
-
-        private string newPath()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "ttyGSM-" + Guid.NewGuid().ToString("N"));
-            _paths.Add(path);
-            return path;
+            return Path.Combine(Path.GetTempPath(), "ttyGSM-" + Guid.NewGuid().ToString("N"));
         }
 
         private PtyModem newModem(string path)
