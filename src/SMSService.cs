@@ -98,9 +98,9 @@ namespace SMSGateway
             bool result = false;
             try
             {
-                if (_running && _serialPort != null)
+                if (_running)
                 {
-                    close();
+                    Stop();
                 }
 
 
@@ -145,9 +145,9 @@ namespace SMSGateway
                     i++;
                     Thread.Sleep(50);
                 }
-                if (_workerTask.IsAlive)
+                if (_workerTask.IsAlive && _workerTask != Thread.CurrentThread)
                 {
-                    _workerTask.Abort();
+                    _workerTask.Join();
                 }
             }
             catch
@@ -459,8 +459,8 @@ namespace SMSGateway
                         do
                         {
                             read = _serialPort.Read(recvData, offset, toRead - offset);
-                            offset = read;
-                        } while (read <= 0);
+                            offset += read;
+                        } while (offset < toRead);
                     }
                 }
             }
@@ -488,7 +488,7 @@ namespace SMSGateway
                         do
                         {
                             recvData = readData();
-                            _recBuffer += System.Text.Encoding.UTF8.GetString(recvData);
+                            _recBuffer += System.Text.Encoding.GetEncoding("iso-8859-1").GetString(recvData);
                         }
                         while (recvData.Length > 0);
                         if (_recBuffer.Contains("\r\nOK\r\n") || _recBuffer.Contains("\r\n> "))
@@ -525,7 +525,8 @@ namespace SMSGateway
                 {
                     Thread.Sleep(50);
                 }
-                while (_state != modemState.sendingSMS)
+                bool acquired = false;
+                while (!acquired)
                 {
                     if (_state == modemState.internalError || _state == modemState.portNotInitialized)
                     {
@@ -545,6 +546,7 @@ namespace SMSGateway
                                 if (_state == modemState.idle)
                                 {
                                     _state = modemState.sendingSMS;
+                                    acquired = true;
                                 }
                                 else
                                 {
@@ -659,12 +661,12 @@ namespace SMSGateway
                 string[] allAlowedSenders = AlowedSender.Split(',');
                 foreach (string alowedSender in allAlowedSenders)
                 {
-                    if (alowedSender == "*")
+                    if (alowedSender.Trim() == "*")
                     {
                         result = true;
                         break;
                     }
-                    else if (alowedSender == sender)
+                    else if (alowedSender.Trim() == sender)
                     {
                         result = true;
                         break;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using GsmModem;
 using SMSGateway;
@@ -107,6 +108,30 @@ namespace SMSGateway.Tests
         }
 
         [Fact]
+        public void SendsFromTwoThreadsAtOnceOneAfterTheOther()
+        {
+            string path = newPath();
+            using (PtyModem modem = newModem(path))
+            {
+                SMSService service = newService(path);
+                Assert.True(service.Start());
+                bool other = false;
+                Barrier barrier = new Barrier(2);
+                Thread thread = new Thread(() => { barrier.SignalAndWait(); other = service.SendSMS("+38640333444", "from other"); });
+                thread.Start();
+
+                barrier.SignalAndWait();
+                Assert.True(service.SendSMS("+38640111222", "from this"));
+                thread.Join();
+                Assert.True(other);
+                service.Stop();
+            }
+
+            _sent.Sort();
+            Assert.Equal(new string[] { "+38640111222 from this", "+38640333444 from other" }, _sent);
+        }
+
+        [Fact]
         public void SettingPortNameWhileRunningMovesTheServiceToTheNewPort()
         {
             string first = newPath();
@@ -128,6 +153,31 @@ namespace SMSGateway.Tests
 
             Assert.Equal("moved", _received[0].Message);
             Assert.Equal(new string[] { "+38640111222 via second" }, _sent);
+        }
+
+        [Fact]
+        public void StartingAgainWhileTheModemIsAwayLeavesOneWorkerPolling()
+        {
+            List<int> workers = new List<int>();
+            string path = newPath();
+            SMSService service = newService(path);
+            service.ShortMessageReceivedEvent += message => { lock (workers) { workers.Add(Thread.CurrentThread.ManagedThreadId); } };
+            Assert.True(service.Start());
+            Thread.Sleep(1000);
+            using (PtyModem modem = newModem(path))
+            {
+                Assert.True(service.Start());
+
+                for (int i = 0; i < 4; i++)
+                {
+                    modem.Receive("+38640111222", "sms " + i);
+                    Thread.Sleep(700);
+                }
+                Assert.True(waitFor(() => _received.Count == 4, 5000));
+                service.Stop();
+            }
+
+            Assert.Single(workers.Distinct());
         }
 
         [Fact]

@@ -185,7 +185,7 @@ namespace GsmModem
 
         private void answer(string text)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            byte[] bytes = Encoding.Latin1.GetBytes(text);
             write(_master, bytes, (IntPtr)bytes.Length);
         }
 
