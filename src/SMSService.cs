@@ -28,7 +28,7 @@ namespace SMSGateway
         private modemState _state;
         private object _lockState = new object();
         private string _recBuffer;
-        private DateTime _timmer;
+        private DateTime _timer;
         private bool _running;
 
         private string _portName;
@@ -82,7 +82,7 @@ namespace SMSGateway
         {
             AlowedSender = "*";
             _recBuffer = string.Empty;
-            startTimmer();
+            startTimer();
             lock (_lockState)
             {
                 _state = modemState.portNotInitialized;
@@ -429,17 +429,17 @@ namespace SMSGateway
             return ShortMessageCollection;
         }
 
-        private void startTimmer()
+        private void startTimer()
         {
-            _timmer = DateTime.Now;
+            _timer = DateTime.Now;
         }
         private bool isTimeout(int timeout)
         {
-            return timerMiliseconds() > timeout;
+            return timerMilliseconds() > timeout;
         }
-        private double timerMiliseconds()
+        private double timerMilliseconds()
         {
-            return (DateTime.Now - _timmer).TotalMilliseconds;
+            return (DateTime.Now - _timer).TotalMilliseconds;
         }
         private byte[] readData()
         {
@@ -481,7 +481,7 @@ namespace SMSGateway
                 if (_serialPort != null)
                 {
                     _serialPort.Write(command + "\r");
-                    this.startTimmer();
+                    this.startTimer();
                     while (!isTimeout(respondTimeout))
                     {
                         byte[] recvData = new byte[0];
