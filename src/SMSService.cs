@@ -405,10 +405,10 @@ namespace SMSGateway
 
         public ShortMessageCollection parseMessages(string input)
         {
-            ShortMessageCollection ShortMessageCollection = new ShortMessageCollection();
+            ShortMessageCollection messages = new ShortMessageCollection();
             // Look for +CMGL
-            Regex r1 = new Regex(@"\+CMGL: (\d+),""(.+)"",""(.+)"",(.*),""(.+)""\r\n(.+)\r\n");
-            for (Match m = r1.Match(input); m.Success; m = m.NextMatch())
+            Regex cmglRegex = new Regex(@"\+CMGL: (\d+),""(.+)"",""(.+)"",(.*),""(.+)""\r\n(.+)\r\n");
+            for (Match m = cmglRegex.Match(input); m.Success; m = m.NextMatch())
             {
                 ShortMessage sms = new ShortMessage();
                 // Parse Index
@@ -424,9 +424,9 @@ namespace SMSGateway
                 // Parse Message
                 sms.Message = m.Groups[6].Value;
 
-                ShortMessageCollection.Add(sms);
+                messages.Add(sms);
             }
-            return ShortMessageCollection;
+            return messages;
         }
 
         private void startTimer()
