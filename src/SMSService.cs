@@ -281,7 +281,7 @@ namespace SMSGateway
                                                     }
                                                     if (checkSender(message.Sender))
                                                     {
-                                                        foreach (SMSShortcut shortcut in this.SMSShortcutCollection)
+                                                        foreach (SMSShortcut shortcut in SMSShortcutCollection)
                                                         {
                                                             if (shortcut.Shortcut.ToLower().Equals(message.Message.ToLower().Trim()))
                                                             {
@@ -481,14 +481,14 @@ namespace SMSGateway
                 if (_serialPort != null)
                 {
                     _serialPort.Write(command + "\r");
-                    this.startTimer();
+                    startTimer();
                     while (!isTimeout(respondTimeout))
                     {
                         byte[] recvData = new byte[0];
                         do
                         {
                             recvData = readData();
-                            _recBuffer += System.Text.Encoding.GetEncoding("iso-8859-1").GetString(recvData);
+                            _recBuffer += Encoding.GetEncoding("iso-8859-1").GetString(recvData);
                         }
                         while (recvData.Length > 0);
                         if (_recBuffer.Contains("\r\nOK\r\n") || _recBuffer.Contains("\r\n> "))
@@ -592,7 +592,7 @@ namespace SMSGateway
                             if (executeCommand("AT+CMGS=\"" + phoneNo + "\"", 500))
                             {
                                 _recBuffer = string.Empty;
-                                if (executeCommand(message + "" + (char)26, 3000))
+                                if (executeCommand(message + (char)26, 3000))
                                 {
                                     result = true;
                                     lock (_lockState)
